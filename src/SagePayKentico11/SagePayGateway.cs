@@ -2,13 +2,13 @@ using CMS.Ecommerce;
 using System.Collections.Generic;
 using CMS.DataEngine;
 using System.Web;
-using CMS.EventLog;
 using CMS.Helpers;
-using CMS.Localization;
-using CMS.Membership;
 using CMS.SiteProvider;
 using SagePayPaymentGateway;
 using CMS.Ecommerce.Web.UI;
+using CMS;
+
+[assembly: RegisterImplementation(typeof(IPaymentGatewayFormFactory), typeof(GarneVia.SagePay.SagePayGatewayFormFactory))]
 
 namespace GarneVia.SagePay
 {
