@@ -15,12 +15,19 @@ namespace GarneVia.SagePay.Tests
     /// <summary>
     /// The jobs J1 to J10, each on a fresh SQLite database made from the shipped schema.
     /// </summary>
-    public class SagePayTests
+    public class SagePayTests : IDisposable
     {
+        private readonly string database = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+
         public SagePayTests()
         {
-            ConnectionHelper.ConnectionString = "Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+            ConnectionHelper.ConnectionString = "Data Source=" + database;
             ConnectionHelper.ExecuteQuery(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "SagePayTransactions.sql")));
+        }
+
+        public void Dispose()
+        {
+            File.Delete(database);
         }
 
         private static void Record(string vendorTxCode, string source, string status, int orderId = 7, string token = null, string cardType = null)
