@@ -46,7 +46,7 @@ namespace CMS.Helpers
     {
         public static string GetString(object value, string defaultValue)
         {
-            return value == null || value == DBNull.Value ? defaultValue : value.ToString();
+            return value == null ? defaultValue : value.ToString();
         }
     }
 
