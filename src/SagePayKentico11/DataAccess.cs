@@ -109,11 +109,11 @@ namespace GarneVia.SagePay
 
         public static OrderInfo GetOrderInfo(string VendorTxCode)
         {
-            var orderInfo = CustomTableItemProvider.GetItems(TransactionTable, string.Format("[VendorTxCode]='{0}'", SagePayPaymentGateway.Common.SQLSafe(VendorTxCode))).FirstObject;
+            var transaction = CustomTableItemProvider.GetItems(TransactionTable, string.Format("[VendorTxCode]='{0}'", SagePayPaymentGateway.Common.SQLSafe(VendorTxCode))).FirstObject;
 
-            if (orderInfo != null)
+            if (transaction != null)
             {
-                return OrderInfoProvider.GetOrderInfo(orderInfo.GetIntegerValue("OrderID", 0));
+                return OrderInfoProvider.GetOrderInfo(transaction.GetIntegerValue("OrderID", 0));
             }
 
             return null;
@@ -164,11 +164,11 @@ namespace GarneVia.SagePay
 
         public static int GetTransactionOrderID(string VendorTxCode)
         {
-            var order = CustomTableItemProvider.GetItems(TransactionTable, string.Format("[VendorTxCode]='{0}'", Common.SQLSafe(VendorTxCode))).FirstObject;
+            var transaction = CustomTableItemProvider.GetItems(TransactionTable, string.Format("[VendorTxCode]='{0}'", Common.SQLSafe(VendorTxCode))).FirstObject;
 
-            if (order != null)
+            if (transaction != null)
             {
-                return order.GetIntegerValue("OrderID", 0);
+                return transaction.GetIntegerValue("OrderID", 0);
             }
 
             return 0;
