@@ -54,7 +54,7 @@ namespace GarneVia.SagePay
             return settings;
         }
 
-        public static System.Collections.Specialized.NameValueCollection GetPaymentCardDetailsForTokenTransaction(string Token)
+        public static NameValueCollection GetPaymentCardDetailsForTokenTransaction(string Token)
         {
             NameValueCollection card = null;
 
@@ -109,7 +109,7 @@ namespace GarneVia.SagePay
 
         public static OrderInfo GetOrderInfo(string VendorTxCode)
         {
-            var transaction = CustomTableItemProvider.GetItems(TransactionTable, string.Format("[VendorTxCode]='{0}'", SagePayPaymentGateway.Common.SQLSafe(VendorTxCode))).FirstObject;
+            var transaction = CustomTableItemProvider.GetItems(TransactionTable, string.Format("[VendorTxCode]='{0}'", Common.SQLSafe(VendorTxCode))).FirstObject;
 
             if (transaction != null)
             {
