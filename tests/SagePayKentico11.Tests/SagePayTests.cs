@@ -13,7 +13,7 @@ using Xunit;
 namespace GarneVia.SagePay.Tests
 {
     /// <summary>
-    /// The jobs J1 to J10, each on a fresh SQLite database made from the shipped schema.
+    /// One test for each job of the plug-in, each on a fresh SQLite database made from the shipped schema.
     /// </summary>
     public class SagePayTests : IDisposable
     {
