@@ -37,7 +37,7 @@ namespace GarneVia.SagePay.Example
             OrderInfoProvider.SetOrderInfo(new OrderInfo { OrderID = 1001 });
 
             var gateway = new SagePayGateway { OrderId = 1001 };
-            ((IDirectPaymentGatewayProvider)gateway).ProcessPayment(new Dictionary<string, object>());
+            gateway.ProcessPayment(new Dictionary<string, object>());
             Console.WriteLine("ProcessPayment: {0}", OrderInfoProvider.GetOrderInfo(1001).OrderPaymentResult.PaymentDescription);
 
             Console.WriteLine("Payment form: {0}", Service.Resolve<IPaymentGatewayFormFactory>().GetPaymentGatewayForm(gateway));
